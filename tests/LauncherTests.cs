@@ -22,9 +22,14 @@ public class LauncherTests
 		environment["XDG_DATA_HOME"] = Path.Combine(package, "data");
 	}
 
+	System.Diagnostics.Process Start(params string[] args)
+	{
+		return Mono.Start(Path.Combine(package, "lorvaRenTracker.exe"), package, environment, args);
+	}
+
 	int Launch(params string[] args)
 	{
-		return Mono.Exit(Mono.Start(Path.Combine(package, "lorvaRenTracker.exe"), package, environment, args));
+		return Mono.Exit(Start(args));
 	}
 
 	[Fact]
@@ -58,6 +63,6 @@ public class LauncherTests
 	public void PartialExtractionEndsInTheDialog()
 	{
 		File.Delete(Path.Combine(package, "app", "main.py"));
-		Assert.Equal(1, Mono.CloseDialog(Mono.Start(Path.Combine(package, "lorvaRenTracker.exe"), package, environment), "iTGTracker"));
+		Assert.Equal(1, Mono.CloseDialog(Start(), "iTGTracker"));
 	}
 }
