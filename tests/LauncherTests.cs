@@ -57,6 +57,11 @@ public class LauncherTests
 		File.Delete(Path.Combine(package, "runtime", "pythonw.exe"));
 		Assert.Equal(1, Launch("--verify-package"));
 		Assert.Equal("present: runtime/python.exe\npresent: app/main.py\nmissing: runtime/pythonw.exe\n", File.ReadAllText(verification));
+
+		// More on stderr than a pipe holds, before stdout closes.
+		File.WriteAllText(Path.Combine(package, "app", "verify_package.py"), "import sys\nsys.stderr.write('w' * 100000)\nprint('done')\n");
+		Assert.Equal(0, Launch("--verify-package"));
+		Assert.Equal("done\n" + new string('w', 100000), File.ReadAllText(verification));
 	}
 
 	[Fact]

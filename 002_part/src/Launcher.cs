@@ -77,8 +77,9 @@ internal class Launcher
                 startInfo.RedirectStandardError = true;
                 Process verification = Process.Start(startInfo);
                 // The file holds all of stdout followed by all of stderr, not interleaved.
+                System.Threading.Tasks.Task<string> errors = verification.StandardError.ReadToEndAsync();
                 string output = verification.StandardOutput.ReadToEnd()
-                    + verification.StandardError.ReadToEnd();
+                    + errors.Result;
                 verification.WaitForExit();
                 File.WriteAllText(Path.Combine(root, "verification.txt"), output);
                 // The launcher's exit code mirrors the verification script's.
