@@ -12,7 +12,7 @@ public class LauncherTests
 
 	public LauncherTests()
 	{
-		File.Copy(Mono.Exe("002_part", "lorvaRenTracker.exe"), Path.Combine(package, "lorvaRenTracker.exe"));
+		File.Copy(Mono.Exe("Launcher", "lorvaRenTracker.exe"), Path.Combine(package, "lorvaRenTracker.exe"));
 		foreach (string folder in new[] { "runtime", "app" })
 		{
 			Directory.CreateDirectory(Path.Combine(package, folder));

@@ -7,7 +7,7 @@ using Xunit;
 // No update here is signed with the maker's key, so each one must be refused before anything moves.
 public class UpdaterTests
 {
-	static readonly string Updater = Mono.Exe("001_part", "TrackerUpdate.exe");
+	static readonly string Updater = Mono.Exe("TrackerUpdate", "TrackerUpdate.exe");
 	static readonly Dictionary<string, string> None = new Dictionary<string, string>();
 
 	static string Update(string folder)
